@@ -5,7 +5,7 @@ using Xunit;
 public class CertificateTests {
     [Fact]
     public void PrepareTrustsTheCertificateOnceAndCleanupTakesItOut() {
-        var helper = new Helper();
+        using var helper = new Helper();
         using var key = RSA.Create(2048);
         var request = new CertificateRequest("CN=ObfusGated test " + Guid.NewGuid(), key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         using var certificate = request.CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
@@ -23,7 +23,7 @@ public class CertificateTests {
 
     [Fact]
     public void WithoutCertificatePrepareFailsAndCleanupPasses() {
-        var helper = new Helper();
+        using var helper = new Helper();
         Assert.Equal(3, helper.Run("prepare").Exit);
         Assert.Contains("missing-certificate=" + helper.Certificate, helper.Log("prepare"));
         Assert.Equal(0, helper.Run("cleanup").Exit);
@@ -31,7 +31,7 @@ public class CertificateTests {
 
     [Fact]
     public void AFileThatIsNoCertificateEndsInTheErrorLog() {
-        var helper = new Helper();
+        using var helper = new Helper();
         File.WriteAllText(helper.Certificate, "not a certificate");
         Assert.Equal(1, helper.Run("prepare").Exit);
         Assert.Contains("Exception", File.ReadAllText(Path.Combine(helper.Folder, "ObfusGated-msi-error.log")));
@@ -39,7 +39,7 @@ public class CertificateTests {
 
     [Fact]
     public void ArgumentsChooseTheModeAndReachTheLog() {
-        var helper = new Helper();
+        using var helper = new Helper();
         Assert.Equal(2, helper.Run().Exit);
         Assert.Equal(2, helper.Run("Unknown", "--package-name", "Some.Package", "--version", "1.2.3.4").Exit);
         string log = helper.Log("unknown");

@@ -3,7 +3,7 @@ using System.IO.Compression;
 
 // Runs the built helper through stubs/windows.sh, as the README's start does, in a folder of its own
 // that holds a copy of the exe (with ObfusGated.cer and ObfusGated.msix beside it) and serves as TMPDIR.
-sealed class Helper {
+sealed class Helper : IDisposable {
     static readonly string Root = FindRoot();
     public readonly string Folder = Directory.CreateTempSubdirectory("ObfusGated-test-").FullName;
 
@@ -36,6 +36,8 @@ sealed class Helper {
         writer.Write("<Package xmlns=\"http://schemas.microsoft.com/appx/manifest/foundation/windows10\"><Identity Name=\"" + name +
             "\" Version=\"" + version + "\" Publisher=\"CN=Test\" ProcessorArchitecture=\"x64\" /></Package>");
     }
+
+    public void Dispose() => Directory.Delete(Folder, true);
 
     static string FindRoot() {
         string directory = AppContext.BaseDirectory;

@@ -6,7 +6,7 @@ public class PackageTests {
 
     [Fact]
     public void InstallKeepsTheSameVersionReplacesAnotherAndRemoveTakesItAway() {
-        var helper = new Helper();
+        using var helper = new Helper();
         helper.WriteMsix(Name, "1.0.0.0");
         var run = helper.Run("install", "--version", "1.0.0.0");
         Assert.Equal(0, run.Exit);
@@ -26,14 +26,14 @@ public class PackageTests {
 
     [Fact]
     public void InstallWithoutMsixFails() {
-        var helper = new Helper();
+        using var helper = new Helper();
         Assert.Equal(3, helper.Run("install").Exit);
         Assert.Contains("missing-package=", helper.Log("install"));
     }
 
     [Fact]
     public void AnMsixOfAnotherPackageFailsTheInstall() {
-        var helper = new Helper();
+        using var helper = new Helper();
         helper.WriteMsix("Other.Package", "1.0.0.0");
         var run = helper.Run("install", "--version", "1.0.0.0");
         Assert.NotEqual(0, run.Exit);
@@ -43,7 +43,7 @@ public class PackageTests {
 
     [Fact]
     public void TheRunningAppIsStoppedFirst() {
-        var helper = new Helper();
+        using var helper = new Helper();
         string app = Path.Combine(helper.Folder, "obfusgatedctl");
         File.Copy("/bin/sleep", app);
         using var process = Process.Start(app, "300");
