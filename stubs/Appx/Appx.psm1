@@ -8,7 +8,7 @@ function Get-AppxPackage {
     if (-not (Test-Path $registry)) { return }
     foreach ($folder in Get-ChildItem $registry -Directory) {
         $identity = ([xml](Get-Content -Raw (Join-Path $folder.FullName 'AppxManifest.xml'))).Package.Identity
-        if (-not $Name -or $identity.Name -like $Name) {
+        if ($identity.Name -like $Name) {
             [pscustomobject]@{ Name = $identity.Name; Version = $identity.Version; PackageFullName = $folder.Name }
         }
     }
