@@ -18,6 +18,9 @@ public class PackageTests {
         run = helper.Run("install", "--version", "2.0.0.0");
         Assert.Equal(0, run.Exit);
         Assert.Contains("installed " + Name + "_2.0.0.0_", run.Output);
+        run = helper.Run("install");
+        Assert.Equal(0, run.Exit);
+        Assert.Contains("installed " + Name + "_2.0.0.0_", run.Output);
         run = helper.Run("remove");
         Assert.Equal(0, run.Exit);
         Assert.Contains("removed 1", run.Output);

@@ -130,7 +130,7 @@ internal static class Program {
             "$version = '" + Escape(version) + "'\n" +
             "$msix = '" + Escape(msix) + "'\n" +
             "$existing = Get-AppxPackage -Name $name -ErrorAction SilentlyContinue\n" +
-            "if ($existing -and $existing.Version -eq [version]$version) { Write-Output ('already-installed ' + $existing.PackageFullName); exit 0 }\n" +
+            "if ($existing -and $version -and $existing.Version -eq [version]$version) { Write-Output ('already-installed ' + $existing.PackageFullName); exit 0 }\n" +
             "if ($existing) { Remove-AppxPackage -Package $existing.PackageFullName -ErrorAction Stop }\n" +
             "Add-AppxPackage -Path $msix -ForceApplicationShutdown -ErrorAction Stop\n" +
             "$installed = Get-AppxPackage -Name $name -ErrorAction Stop\n" +
